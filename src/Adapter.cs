@@ -46,9 +46,7 @@ namespace FenroRo.Library
 			// recently constructed instance supplied.
 			_logger = logger ?? LogProvider.GetCurrentClassLogger();
 			_wrapper = wrapper ?? new Wrapper();
-			// Application.Current is null outside a WPF application, so in that case a null
-			// dispatcher is passed to UiDispatcher.
-			_uiDispatcher = dispatcher ?? new UiDispatcher(System.Windows.Application.Current?.Dispatcher);
+			_uiDispatcher = dispatcher ?? CreateUiDispatcher();
 			LogVersion();
 			// Handlers are attached here in the constructor, so the callbacks can only fire once
 			// Initialize has called SetCallbacks.
@@ -71,6 +69,18 @@ namespace FenroRo.Library
 			_wrapper.OnRegistered += WrapperOnRegistered;
 			_wrapper.OnErrorRegistering += WrapperOnErrorRegistering;
 			_wrapper.OnLogMessage += WrapperOnOnLogMessage;
+		}
+
+		/// <summary>
+		/// Kept out of the constructor, because the JIT loads WPF's PresentationFramework to
+		/// compile any method that names System.Windows.Application; where WPF is missing (Mono),
+		/// only this method fails, and a caller that hands in its own dispatcher never reaches it.
+		/// </summary>
+		private static IDispatcher CreateUiDispatcher()
+		{
+			// Application.Current is null outside a WPF application, so in that case a null
+			// dispatcher is passed to UiDispatcher.
+			return new UiDispatcher(System.Windows.Application.Current?.Dispatcher);
 		}
 
 		private void LogVersion()
