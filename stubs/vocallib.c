@@ -202,6 +202,13 @@ static int ipv4_address(const char *text, struct sockaddr_in *out)
 	return inet_pton(AF_INET, host, &out->sin_addr) == 1 ? 0 : -1;
 }
 
+static int provider_on(void)
+{
+	char enabled[256];
+	cfg_text(PROVIDER_ENABLE, enabled, sizeof enabled);
+	return is_true(enabled);
+}
+
 /* A dial string or URI: [sip:][user@]host[:port]; a host that isn't IPv4 goes to the SIP server. */
 static int parse_address(const char *text, struct sockaddr_in *out)
 {
@@ -213,8 +220,7 @@ static int parse_address(const char *text, struct sockaddr_in *out)
 		text = at + 1;
 	if (ipv4_address(text, out) == 0)
 		return 0;
-	cfg_text(PROVIDER_ENABLE, server, sizeof server);
-	if (!is_true(server))
+	if (!provider_on())
 		return -1;
 	cfg_text("_voip_provider_1.provider_name", server, sizeof server);
 	return ipv4_address(server, out);
@@ -223,9 +229,7 @@ static int parse_address(const char *text, struct sockaddr_in *out)
 /* This engine's user and display name, as it gives them to the other end. */
 static void identity(char *user, char *display, size_t length)
 {
-	char enabled[256];
-	cfg_text(PROVIDER_ENABLE, enabled, sizeof enabled);
-	if (is_true(enabled)) {
+	if (provider_on()) {
 		cfg_text("_voip_provider_1.user_name", user, length);
 		cfg_text("_voip_provider_1.display_name", display, length);
 	} else {
@@ -396,7 +400,8 @@ static void handle_timers(void)
 {
 	char text[512], user[128], auth[128], password[128], server_name[256];
 	struct sockaddr_in server;
-	long long now = now_ms(), due;
+	long long now = now_ms();
+	int register_now;
 
 	if (state == CALLING && now >= call_deadline) {
 		send_text(&peer, "CANCEL");
@@ -404,11 +409,11 @@ static void handle_timers(void)
 		report(ST_OUTGOING_CALL, 0x8000);
 	}
 	pthread_mutex_lock(&lock);
-	due = register_at;
-	if (due && now >= due)
+	register_now = register_at && now >= register_at;
+	if (register_now)
 		register_at = 0;
 	pthread_mutex_unlock(&lock);
-	if (due && now >= due) {
+	if (register_now) {
 		report(ST_REG_STATUS, 0x0001);
 		cfg_text("_voip_provider_1.user_name", user, sizeof user);
 		cfg_text("_voip_provider_1.auth_user_name", auth, sizeof auth);
