@@ -475,15 +475,15 @@ namespace FenroRo.Library
 			_logger.Info($"Dialing (current call state: {CallState})");
 
 			// Going off speaker sets off the off-hook callback, which then starts the call with
-			// the stored dial string. The state must be PickingUpToDial before that callback
-			// arrives.
+			// the stored dial string. The state must be PickingUpToDial, and the dial string
+			// stored, before that callback arrives.
 			if ((CallState == CallStates.Idle))
 			{
 				CallState = CallStates.PickingUpToDial;
 				_logger.Info($"Preparing to dial: {dialString}");
 
-				_wrapper.vocal_set_event(Wrapper.EventId.EVENT__DEV_CMD_SPEAKER_ON);
 				_wrapper.vocal_set_parameter(Wrapper.ParameterId.parm__api_dial_string, dialString);
+				_wrapper.vocal_set_event(Wrapper.EventId.EVENT__DEV_CMD_SPEAKER_ON);
 			}
 			else
 			{
@@ -491,11 +491,19 @@ namespace FenroRo.Library
 				// The number is kept, and the on-hook callback redials it once the line drops. If
 				// Dial is called again while waiting, only the latest number survives.
 				_dialString = dialString;
-				HangUp();
+				// The state is set before hanging up, because the on-hook callback may arrive
+				// before HangUp returns. HangUp rejects a ringing call, so that is read first.
+				var ringingIn = CallState == CallStates.RingingIn;
 				_logger.Info("Setting call state to: HangingUpToDial");
-				// The state is set after HangUp, so the on-hook callback must arrive later than
-				// this line for the redial to happen.
 				CallState = CallStates.HangingUpToDial;
+				if (ringingIn)
+				{
+					RejectIncomingCall();
+				}
+				else
+				{
+					HangUp();
+				}
 			}
 		}
 
@@ -735,8 +743,12 @@ namespace FenroRo.Library
 		private void WrapperOnCallDisconnected()
 		{
 			// The state stays Disconnecting until an on-hook callback sets it to Idle. Dial during
-			// that time takes the hang-up-then-redial path.
-			CallState = CallStates.Disconnecting;
+			// that time takes the hang-up-then-redial path. A disconnect caused by that hang-up
+			// keeps HangingUpToDial, so the on-hook callback still redials.
+			if (CallState != CallStates.HangingUpToDial)
+			{
+				CallState = CallStates.Disconnecting;
+			}
 			_wrapper.vocal_get_parameter(Wrapper.ParameterId.parm__api_remote_disconnect, out int disconnectedRemote);
 			_logger.Info("Call disconnected " + (disconnectedRemote == 0 ? "locally" : "remotely"));
 			if (OnCallDisconnected != null)

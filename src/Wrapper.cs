@@ -1423,8 +1423,8 @@ namespace FenroRo.Library
             var deviceName = new StringBuilder(deviceNameSize);
             var retVal = _vocal_snd_identify((ushort)deviceIdx, deviceName, deviceNameSize, ptrCap);
 
-            // The capability word and name are read whatever the native call returned.
-            var capabilities = Marshal.ReadInt32(ptrCap);
+            // The name is read whatever the native call returned; a failed call gives no capabilities.
+            var capabilities = retVal >= 0 ? Marshal.ReadInt32(ptrCap) : 0;
             Marshal.FreeHGlobal(ptrCap);
 
             var ret = new AudioDevice

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Moq;
 using Xunit;
 
 namespace FenroRo.Library.Tests
@@ -206,22 +207,50 @@ namespace FenroRo.Library.Tests
 			}
 		}
 
-		[Fact]
-		public void DialAfterThePeerHungUpHangsUpThenRedials()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void DialAfterOrDuringACallHangsUpThenRedials(bool peerHungUp)
 		{
 			using (var phone = new Phone(5210, 5212))
 			using (var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5214)))
 			{
 				other.Client.ReceiveTimeout = 5000;
 				phone.Connect();
-				phone.Send("BYE");
-				phone.Expect("disconnected remote=True");
-				Assert.Equal(Adapter.CallStates.Disconnecting, phone.Adapter.CallState);
+				if (peerHungUp)
+				{
+					phone.Send("BYE");
+					phone.Expect("disconnected remote=True");
+					Assert.Equal(Adapter.CallStates.Disconnecting, phone.Adapter.CallState);
+				}
 				phone.Adapter.Dial("127.0.0.1:5214");
 				var from = new IPEndPoint(IPAddress.Any, 0);
 				Assert.StartsWith("INVITE ", System.Text.Encoding.ASCII.GetString(other.Receive(ref from)));
 				phone.ExpectState(Adapter.CallStates.DialingOut);
 			}
+		}
+
+		[Fact]
+		public void DialWorksWithAnEngineThatCallsBackAtOnce()
+		{
+			// The engine raises each callback from inside the call that sets it off.
+			var engine = new Mock<IWrapper>();
+			string stored = null, dialed = null;
+			engine.Setup(w => w.vocal_set_parameter(Wrapper.ParameterId.parm__api_dial_string, It.IsAny<string>()))
+				.Callback((Wrapper.ParameterId id, string number) => stored = number).Returns(true);
+			engine.Setup(w => w.vocal_set_event(Wrapper.EventId.EVENT__DEV_CMD_SPEAKER_ON))
+				.Returns(true).Raises(w => w.OnLineIsOffHook += null);
+			engine.Setup(w => w.vocal_set_event(Wrapper.EventId.EVENT__IPBX_RSP_VOIP_CALL_START))
+				.Callback(() => dialed = stored).Returns(true);
+			engine.Setup(w => w.vocal_set_event(Wrapper.EventId.EVENT__DEV_CMD_SPEAKER_OFF))
+				.Returns(true).Raises(w => w.OnLineIsOnHookBasedOnSpeakerOffStatus += null);
+			var adapter = new Adapter(engine.Object, null, Mock.Of<IDispatcher>());
+
+			adapter.Dial("127.0.0.1:5300");
+			Assert.Equal("127.0.0.1:5300", dialed);
+			adapter.Dial("127.0.0.1:5302");
+			Assert.Equal("127.0.0.1:5302", dialed);
+			Assert.Equal(Adapter.CallStates.DialingOut, adapter.CallState);
 		}
 
 		[Theory]
