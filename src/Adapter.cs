@@ -63,12 +63,12 @@ namespace FenroRo.Library
 			_wrapper.OnReceivedMessage += WrapperOnReceivedMessage;
 			_wrapper.OnReceivedMessageStatus += WrapperOnReceivedMessageStatus;
 			_wrapper.OnLineIsOnHookBasedOnIdleStatus += WrapperOnLineIsOnHookBasedOnIdleStatus;
-			_wrapper.OnLineIsOnHookBasedOnSpeakerOffStatus += WrapperOnLineIsOnHookBasedOnSpeakerOfftatus;
+			_wrapper.OnLineIsOnHookBasedOnSpeakerOffStatus += WrapperOnLineIsOnHookBasedOnSpeakerOffStatus;
 			_wrapper.OnHold += WrapperOnHold;
 			_wrapper.OnRegistering += WrapperOnRegistering;
 			_wrapper.OnRegistered += WrapperOnRegistered;
 			_wrapper.OnErrorRegistering += WrapperOnErrorRegistering;
-			_wrapper.OnLogMessage += WrapperOnOnLogMessage;
+			_wrapper.OnLogMessage += WrapperOnLogMessage;
 		}
 
 		/// <summary>
@@ -569,7 +569,7 @@ namespace FenroRo.Library
 		public event Action<int> OnErrorRegistering;
 		public event Action<string> OnLogMessage;
 
-		private void WrapperOnOnLogMessage(string logMessage)
+		private void WrapperOnLogMessage(string logMessage)
 		{
 			_logger.Trace($"VOCAL: {logMessage}");
 
@@ -594,9 +594,9 @@ namespace FenroRo.Library
 			}
 		}
 
-		private void WrapperOnLineIsOnHookBasedOnSpeakerOfftatus()
+		private void WrapperOnLineIsOnHookBasedOnSpeakerOffStatus()
 		{
-			_logger.Trace("WrapperOnLineIsOnHookBasedOnSpeakerOfftatus");
+			_logger.Trace("WrapperOnLineIsOnHookBasedOnSpeakerOffStatus");
 			this.WrapperOnLineIsOnHook();
 		}
 
