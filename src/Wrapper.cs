@@ -984,7 +984,7 @@ namespace FenroRo.Library
         {
             var pValue = Marshal.AllocHGlobal(2);
             Marshal.WriteInt16(pValue, (Int16)value);
-            var result = _vocal_set_parameter((UInt16)parameterId, pValue, 1, 0, 0);
+            var result = _vocal_set_parameter((UInt16)parameterId, pValue, 1, 0, (UInt16)ValueType.Number);
             Marshal.FreeHGlobal(pValue);
             return result >= 0;
         }
@@ -1009,7 +1009,7 @@ namespace FenroRo.Library
         {
             value = 0;
             var pValue = Marshal.AllocHGlobal(2);
-            var result = _vocal_get_parameter((UInt16)parameterId, pValue, 1, 0, 0);
+            var result = _vocal_get_parameter((UInt16)parameterId, pValue, 1, 0, (UInt16)ValueType.Number);
             if(result >= 0)
             {
                 value = Marshal.ReadInt16(pValue);
@@ -1493,8 +1493,7 @@ namespace FenroRo.Library
         {
             var iPtr = Marshal.AllocHGlobal(4);
             var buffer = new StringBuilder(96);
-            var chanId = Convert.ToUInt32(0);
-            var retid = _vocal_voipapi_message_send(toSipAddress, message, inDialog ? 1 : 0, (UInt16)chanId, buffer,
+            var retid = _vocal_voipapi_message_send(toSipAddress, message, inDialog ? 1 : 0, 0, buffer,
                 iPtr);
             call_id = buffer.ToString();
             // cseq is read whatever the native call returned.
